@@ -367,7 +367,7 @@ public partial class MainWindow : Window
             while (sw.Elapsed < duracion)
             {
                 using var resp = await ClienteVelocidad.GetAsync(
-                    $"https://speed.cloudflare.com/__down?bytes={BloqueDescarga}",
+                    PruebaRed.UrlVelocidad($"/__down?bytes={BloqueDescarga}"),
                     HttpCompletionOption.ResponseHeadersRead, limite.Token);
                 resp.EnsureSuccessStatusCode();
                 using var s = await resp.Content.ReadAsStreamAsync(limite.Token);
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
         var contenido = new ContenidoTiempoLimitado(duracion,
             (bytes, t) => { if (t > 0) progreso.Report(bytes * 8.0 / 1_000_000.0 / t); });
         using var resp = await ClienteVelocidad.PostAsync(
-            "https://speed.cloudflare.com/__up", contenido, ct);
+            PruebaRed.UrlVelocidad("/__up"), contenido, ct);
         resp.EnsureSuccessStatusCode();
         double res = contenido.BytesEnviados * 8.0 / 1_000_000.0
                      / Math.Max(contenido.SegundosEnvio, 0.001);

@@ -207,6 +207,7 @@ namespace MonitorPC
             // This return is before the try, so no free is needed; the handle is still closed by
             // using.
             if (buffer == IntPtr.Zero) { r.ErrorApertura = "No se pudo reservar memoria para la lectura."; return r; }
+            var lectura = new DiscoEscaneo { Handle = h, Buffer = buffer };
             try
             {
                 // Any tail smaller than 1 MB is never read.
@@ -237,7 +238,7 @@ namespace MonitorPC
                     // A cell's state only rises: 0 gray, 1 green, 2 gold, 3 red. A fast read never
                     // clears an earlier slow read or error in the same cell.
                     var antes = estado[celda];
-                    if (Pread(h, buffer, (IntPtr)(1024 * 1024), ib * 1024 * 1024, out long dt, out var err) >= 0)
+                    if (LeerBloque(ib, out double dt, out var err, lectura))
                     {
                         bytes += 1024 * 1024;
                         sumMs += dt; if (dt > maxMs) maxMs = dt;

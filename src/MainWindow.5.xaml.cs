@@ -16,6 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
+using LibreHardwareMonitor.Hardware;
 using Microsoft.Win32.SafeHandles;
 
 namespace MonitorPC
@@ -72,6 +73,31 @@ namespace MonitorPC
         /// Values must stay in ascending order, from 0 up to 10000 Mbps, with unequal steps.
         /// </summary>
         private static readonly double[] EscalaMbps = { 0, 10, 50, 100, 300, 600, 1000, 5000, 10000 };
+
+        // Velocímetro: centro de la aguja, radio y grosor del arco
+        private const double CxVel = 160, CyVel = 170, RadioVel = 110, GrosorVel = 14;
+        // Bytes pedidos en cada descarga de la prueba de bajada
+        private const long BloqueDescarga = 25_000_000;
+
+        // Escaneo: tiempos por bloque de 1 MB (lento, muy lento) y tope de errores
+        private const int LentoMs = 200, MuyLentoMs = 1000;
+        private const int LimiteErroresScan = 100;
+        // Contadores SMART críticos desde este valor: disco MALO; también corta escaneo y prueba de RAM
+        private const int LimiteContadorMalo = 100;
+        private const int ChunksRapidoPorCelda = 16;
+        private const double DuracionRamSeg = 60;
+        private const double AltoTecla = 40;
+
+        private const string TextoInicioTeclado = "Iniciar prueba";
+        private const string TextoReiniciarTeclado = "Reiniciar prueba";
+        private const string TextoAyudaScan =
+            "Test de superficie: lee el disco elegido bloque a bloque, en solo lectura, y mide cuánto tarda cada\r\n" +
+            "lectura. No escribe ni modifica nada.\r\n\r\n" +
+            "- Rápido: lee una muestra repartida por todo el disco (unos minutos).\r\n" +
+            "- Completo: lee todo el disco, de principio a fin (puede tardar horas).\r\n\r\n" +
+            "La lectura directa del disco necesita ejecutar la aplicación como administrador.\r\n\r\n" +
+            "Debajo del mapa, los botones de chkdsk revisan el sistema de archivos del volumen elegido:\r\n" +
+            "/scan solo analiza; /f y /r reparan (modifican el disco) y se habilitan según lo encontrado.";
 
         /// <summary>
         /// Hueco takes the width of a normal key and Separador a narrow gap; both have no label and
@@ -140,12 +166,6 @@ namespace MonitorPC
             new[] { T("1", Key.NumPad1, 40), T("2", Key.NumPad2, 40), T("3", Key.NumPad3, 40), T("Intro", Key.Enter, 40) },
             new[] { T("0", Key.NumPad0, 82), T(",", Key.Decimal, 40), Hueco, Hueco },
         };
-
-        private sealed partial record LecturaCpu(
-            double? Temp,
-            double? Reloj,
-            Dictionary<int, double> TempNucleos,
-            Dictionary<int, double> RelojNucleos);
 
         /* --- Diseño de la ventana --- */
 
@@ -299,10 +319,10 @@ namespace MonitorPC
             TxtRedJitter = new TextBlock { Margin = new Thickness(6, 2, 6, 2) };
             TxtRedPerdidas = new TextBlock { Margin = new Thickness(6, 2, 6, 2) };
             TxtRedEstado = new TextBlock { Margin = new Thickness(6, 2, 6, 2) };
-            CanvasBajada = new Canvas { Width = 240, Height = 150 };
+            CanvasBajada = new Canvas { Width = 320, Height = 190 };
             CanvasBajada.Loaded += CanvasVelocimetro_Loaded;
             TxtBajada = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
-            CanvasSubida = new Canvas { Width = 240, Height = 150 };
+            CanvasSubida = new Canvas { Width = 320, Height = 190 };
             CanvasSubida.Loaded += CanvasVelocimetro_Loaded;
             TxtSubida = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
             Pestanas.Items.Add(new TabItem
@@ -341,6 +361,12 @@ namespace MonitorPC
             raiz.Children.Add(pie);
             raiz.Children.Add(Pestanas);
             Content = raiz;
+        }
+
+        private void Enlace_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+        {
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
+            e.Handled = true;
         }
 
         /// <summary>
@@ -567,7 +593,199 @@ namespace MonitorPC
             foreach (var sub in hw.SubHardware) LeerTemperaturas(sub, sb);
         }
 
+        /* --- Pestaña Rendimiento --- */
+
+        // Cada fase dura lo mismo, más de 10 s, para tener la lectura de 10 s antes del final.
+        private const int DuracionFaseSeg = 60;
+        private const int LecturasEn10s = 10;
+
+        // Una lectura del procesador: paquete (o el núcleo más caliente) y frecuencia media.
+        private LecturaCpu LeerCpu()
+        {
+            var cpu = _pc?.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.Cpu);
+            if (cpu == null) return new LecturaCpu(null, null, null, null);
+            cpu.Update();
+            double? paquete = null;
+            var temps = new Dictionary<int, double>();
+            var relojes = new Dictionary<int, double>();
+            foreach (var s in cpu.Sensors)
+            {
+                if (s.Value is not float v) continue;
+                bool esTemp = s.SensorType == SensorType.Temperature;
+                // sensores de "Distance to TjMax" no son temperaturas de verdad
+                if (esTemp && s.Name.Contains("Distance", StringComparison.OrdinalIgnoreCase)) continue;
+                if (esTemp && s.Name.Equals("CPU Package", StringComparison.OrdinalIgnoreCase)) { paquete = v; continue; }
+                var m = NombreNucleo.Match(s.Name);
+                if (!m.Success) continue;
+                int n = int.Parse(m.Groups[1].Value);
+                if (esTemp) temps[n] = v;
+                else if (s.SensorType == SensorType.Clock) relojes[n] = v;
+            }
+            return new LecturaCpu(
+                paquete ?? (temps.Count > 0 ? temps.Values.Max() : null),
+                relojes.Count > 0 ? relojes.Values.Average() : null,
+                temps, relojes);
+        }
+
+        private void VerificarBenchmark()
+        {
+            BtnDetener.IsEnabled = false;
+            var l = LeerCpu();
+            TxtBench.Text =
+                $"Prueba de carga del procesador en tres fases de {DuracionFaseSeg} s cada una:\r\n" +
+                "  Fase 1: en reposo, como referencia.\r\n" +
+                "  Fase 2: un hilo a plena carga.\r\n" +
+                $"  Fase 3: todos los hilos ({Environment.ProcessorCount}) a plena carga.\r\n" +
+                "Cada segundo se leen la temperatura y la frecuencia de cada núcleo; al final se da una opinión.\r\n\r\n" +
+                (l.Temp is double t
+                    ? $"Temperatura actual del procesador: {t:0} °C."
+                    : "No se puede leer la temperatura del procesador: la prueba solo medirá las frecuencias.");
+        }
+
+        private void BtnDetener_Click(object sender, RoutedEventArgs e) => _ctsBench?.Cancel();
+
+        private async void BtnBench_Click(object sender, RoutedEventArgs e)
+        {
+            // Una prueba en marcha ignora un segundo clic.
+            if (_ctsBench != null) return;
+            _ctsBench = new CancellationTokenSource();
+            var token = _ctsBench.Token;
+            BtnBench.IsEnabled = false;
+            BtnDetener.IsEnabled = true;
+            BarF1.Value = BarF2.Value = BarF3.Value = 0;
+            try
+            {
+                var f1 = await FaseBench(1, "en reposo", 0, BarF1, token);
+                var f2 = await FaseBench(2, "un hilo a plena carga", 1, BarF2, token);
+                var f3 = await FaseBench(3, "todos los hilos a plena carga", Environment.ProcessorCount, BarF3, token);
+                TxtBench.Text = InformeBench(f1, f2, f3);
+            }
+            catch (OperationCanceledException)
+            {
+                TxtBench.Text = "Prueba detenida. No se calculó ningún resultado.";
+            }
+            catch (Exception ex)
+            {
+                TxtBench.Text = "Error durante la prueba: " + ex.Message;
+            }
+            finally
+            {
+                _ctsBench?.Dispose();
+                _ctsBench = null;
+                BtnBench.IsEnabled = true;
+                BtnDetener.IsEnabled = false;
+            }
+        }
+
+        // La carga corre en hilos aparte; las lecturas, cada segundo en el hilo de la interfaz,
+        // como las del temporizador de temperaturas, que usa el mismo _pc.
+        private async Task<ResultadoFase> FaseBench(int fase, string nombre, int hilos, ProgressBar barra, CancellationToken ct)
+        {
+            using var fin = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var carga = Enumerable.Range(0, hilos).Select(_ => Task.Run(() => CargaCpu(fin.Token))).ToArray();
+            var lecturas = new List<LecturaCpu>();
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                while (sw.Elapsed.TotalSeconds < DuracionFaseSeg)
+                {
+                    await Task.Delay(1000, ct);
+                    var l = LeerCpu();
+                    lecturas.Add(l);
+                    barra.Value = Math.Min(100, sw.Elapsed.TotalSeconds * 100 / DuracionFaseSeg);
+                    TxtBench.Text = $"Fase {fase} de 3 ({nombre}): {sw.Elapsed.TotalSeconds:0} de {DuracionFaseSeg} s\r\n" +
+                                    $"Temperatura: {ConUnidad(l.Temp, "°C")}   Frecuencia media: {ConUnidad(l.Reloj, "MHz")}";
+                }
+            }
+            finally
+            {
+                fin.Cancel();
+                await Task.WhenAll(carga);
+            }
+            var nucleos = (Func<LecturaCpu, Dictionary<int, double>?> de) => lecturas
+                .SelectMany(l => de(l) ?? new Dictionary<int, double>()).GroupBy(kv => kv.Key);
+            return new ResultadoFase(
+                lecturas.Max(l => l.Temp),
+                lecturas[^1].Temp,
+                lecturas[Math.Max(0, lecturas.Count - 1 - LecturasEn10s)].Temp,
+                lecturas.Average(l => l.Reloj),
+                nucleos(l => l.TempNucleos).ToDictionary(g => g.Key, g => g.Max(kv => kv.Value)),
+                nucleos(l => l.RelojNucleos).ToDictionary(g => g.Key, g => g.Average(kv => kv.Value)));
+        }
+
+        // Cuentas sin fin hasta que termine la fase o se detenga la prueba.
+        private static double CargaCpu(CancellationToken ct)
+        {
+            double x = 1;
+            while (!ct.IsCancellationRequested)
+                for (int i = 0; i < 1_000_000; i++) x = Math.Sqrt(x + i) * 1.000001;
+            return x;
+        }
+
+        private static string ConUnidad(double? v, string unidad) => v is double d ? $"{d:0} {unidad}" : "N/D";
+
+        private static string InformeBench(ResultadoFase f1, ResultadoFase f2, ResultadoFase f3)
+        {
+            var fases = new[] { ("Fase 1 (reposo)", f1), ("Fase 2 (un hilo)", f2), ("Fase 3 (todos los hilos)", f3) };
+            var sb = new StringBuilder();
+            sb.AppendLine("=== RESULTADO DE LA PRUEBA DE RENDIMIENTO ===");
+            sb.AppendLine();
+            foreach (var (titulo, f) in fases)
+                sb.AppendLine($"  {titulo,-25}: temp. máx {ConUnidad(f.TempMax, "°C")}, final {ConUnidad(f.TempFinal, "°C")}, " +
+                              $"10 s antes {ConUnidad(f.TempHace10s, "°C")}, frecuencia media {ConUnidad(f.Reloj, "MHz")}");
+            sb.AppendLine();
+            sb.AppendLine("  Núcleo  Temp. máx (F1 / F2 / F3)       Frecuencia media (F1 / F2 / F3)");
+            var ids = fases.SelectMany(x => (x.Item2.TempNucleo?.Keys ?? Enumerable.Empty<int>())
+                .Concat(x.Item2.RelojNucleo?.Keys ?? Enumerable.Empty<int>())).Distinct().OrderBy(n => n);
+            foreach (int n in ids)
+            {
+                string Columna(Func<ResultadoFase, Dictionary<int, double>?> de, string unidad) => string.Join(" / ",
+                    fases.Select(x => de(x.Item2)?.TryGetValue(n, out var v) == true ? $"{v:0}" : "N/D")) + " " + unidad;
+                sb.AppendLine($"  #{n,-6} {Columna(f => f.TempNucleo, "°C"),-30} {Columna(f => f.RelojNucleo, "MHz")}");
+            }
+
+            sb.AppendLine();
+            sb.AppendLine("OPINIÓN:");
+            var opinion = new List<string>();
+            double? tCarga = new[] { f2.TempMax, f3.TempMax }.Max();
+            if (fases.All(x => x.Item2.TempMax == null))
+                opinion.Add("No hay sensor de temperatura del procesador: solo se midieron las frecuencias.");
+            else if (tCarga >= 90)
+                opinion.Add($"Temperatura demasiado alta bajo carga ({tCarga:0} °C): revisa el disipador, la pasta térmica y la ventilación.");
+            else if (tCarga >= 80)
+                opinion.Add($"Temperatura alta bajo carga ({tCarga:0} °C): conviene revisar la refrigeración.");
+            if (f3.Reloj < f2.Reloj * 0.9)
+                opinion.Add($"Con todos los núcleos cargados la frecuencia baja a {f3.Reloj:0} MHz (con un hilo, {f2.Reloj:0} MHz): " +
+                            "el procesador se frena por un límite de temperatura o de consumo.");
+            if (f3.TempFinal - f3.TempHace10s >= 2)
+                opinion.Add($"La temperatura seguía subiendo al final de la fase 3 ({f3.TempHace10s:0} -> {f3.TempFinal:0} °C): " +
+                            "con una carga más larga podría llegar más alto.");
+            if (opinion.Count == 0)
+                opinion.Add("Sin señales de problema: temperaturas y frecuencias dentro de lo esperado.");
+            foreach (string o in opinion) sb.AppendLine("- " + o);
+            sb.AppendLine();
+            sb.AppendLine("Criterios orientativos de esta aplicación: bajo carga, 90 °C o más es demasiado, de 80 a 89 °C es alto;");
+            sb.AppendLine("una frecuencia en la fase 3 menor al 90 % de la fase 2 indica que el procesador se frena.");
+            return sb.ToString();
+        }
+
         /* --- Escaneo de superficie --- */
+
+        [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern SafeFileHandle CrearArchivo(string nombre, uint acceso, uint compartir,
+            IntPtr seguridad, uint creacion, uint atributos, IntPtr plantilla);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern IntPtr VirtualAlloc(IntPtr direccion, UIntPtr tamano, uint tipo, uint proteccion);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool VirtualFree(IntPtr direccion, UIntPtr tamano, uint tipo);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool SetFilePointerEx(SafeFileHandle archivo, long distancia, out long nueva, uint metodo);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool ReadFile(SafeFileHandle archivo, IntPtr buffer, uint bytes, out uint leidos, IntPtr superpuesto);
 
         private sealed class DiscoEscaneo
         {

@@ -17,8 +17,13 @@ namespace MonitorPC
         private readonly Dictionary<Key, List<Border>> _teclasVisuales = new();
         private readonly HashSet<Key> _teclasPulsadas = new();
 
-        private readonly Dictionary<string, (double Min, double Max)> _registro = new();
+        private readonly Dictionary<string, (double min, double max)> _registro = new();
         private DateTime _registroDesde = DateTime.Now;
+
+        private Computer? _pc;
+        private DispatcherTimer? _timer;
+        private CancellationTokenSource? _ctsScan, _ctsRam, _ctsBench;
+        private bool _cargandoInventario, _scanCargado, _chkFPermitido, _chkRPermitido, _chkEjecutando, _pruebaIniciada;
 
         public MainWindow()
         {
@@ -39,6 +44,8 @@ namespace MonitorPC
         }
 
         private void BtnActualizar_Click(object sender, RoutedEventArgs e) => CargarInventario();
+
+        private void BtnDiscos_Click(object sender, RoutedEventArgs e) => RevisarDiscos();
 
         private async void CargarInventario()
         {

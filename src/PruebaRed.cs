@@ -12,8 +12,15 @@ public static class PruebaRed
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(3) };
 
+    /// <summary>
+    /// Address of a speed-test request: the server is the MONITORPC_VELOCIDAD environment variable,
+    /// read on each call, or the public server when it is not set.
+    /// </summary>
+    public static string UrlVelocidad(string ruta) =>
+        (Environment.GetEnvironmentVariable("MONITORPC_VELOCIDAD") ?? "https://speed.cloudflare.com").TrimEnd('/') + ruta;
+
     // PING en reposo. ct permite abortar la prueba.
-    public static async Task<(double? media, double? min, double? max, double? jitter, int perdidas)> MedirPingAsync(string host, int muestras, CancellationToken ct)
+    public static async Task<(double? Media, double? Min, double? Max, double? Jitter, int Perdidas)> MedirPingAsync(string host, int muestras, CancellationToken ct)
     {
         var tiempos = new List<double>();
         int perdidas = 0;
@@ -40,7 +47,7 @@ public static class PruebaRed
 
     public static async Task<double> MedirBajadaAsync(long bytes, CancellationToken ct)
     {
-        using var resp = await Http.GetAsync($"https://speed.cloudflare.com/__down?bytes={bytes}", HttpCompletionOption.ResponseHeadersRead, ct);
+        using var resp = await Http.GetAsync(UrlVelocidad($"/__down?bytes={bytes}"), HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         using var s = await resp.Content.ReadAsStreamAsync(ct);
         var buf = new byte[81920];
@@ -60,7 +67,7 @@ public static class PruebaRed
         Random.Shared.NextBytes(b); // relleno aleatorio, 0 sería comprimible en cualquier tramo y midiendo menos de la verdad
         using var contenido = new ByteArrayContent(b);
         var sw = Stopwatch.StartNew();
-        using var resp = await Http.PostAsync("https://speed.cloudflare.com/__up", contenido, ct);
+        using var resp = await Http.PostAsync(UrlVelocidad("/__up"), contenido, ct);
         resp.EnsureSuccessStatusCode();
         sw.Stop();
         return bytes * 8d / 1_000_000d / sw.Elapsed.TotalSeconds;

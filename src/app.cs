@@ -46,6 +46,13 @@ public partial class App : Application
         };
     }
 
+    // The window builds its own layout in code (there is no MainWindow.xaml), so it is opened here.
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        new MainWindow().Show();
+    }
+
     private static void Informar(Exception? ex)
     {
         var texto = ex?.ToString() ?? "Error desconocido";
