@@ -439,5 +439,5 @@ public partial class MainWindow : Window
         return 0;
     }
 
-    private static string Porc(int actual, int total) => $"{actual * LimiteErroresScan / Math.Max(total, 1)} %";
+    private static string Porc(int actual, int total) => $"{actual * 100 / Math.Max(total, 1)} %";
 }

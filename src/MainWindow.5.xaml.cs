@@ -444,8 +444,8 @@ namespace MonitorPC
                 _teclasPulsadas.Add(key);
             }
 
-            // al pulsar Tab la prueba pasa a estar iniciada
-            if (key == Key.Tab && !_pruebaIniciada)
+            // al pulsar cualquier tecla la prueba pasa a estar iniciada
+            if (!_pruebaIniciada)
             {
                 _pruebaIniciada = true;
                 BtnInicioTeclado.Content = TextoReiniciarTeclado;
