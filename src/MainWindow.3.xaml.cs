@@ -161,7 +161,7 @@ public partial class MainWindow : Window
                             if (bloque[i] != esperado)
                             {
                                 Registrar(nombre, b, i, esperado, bloque[i]);
-                                if (errores >= LimiteContadorMalo) goto fin;
+                                if (errores >= LimiteErrores) goto fin;
                             }
                         }
                     }
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                             if (dist < 0) break;
                             int pos = i + dist;
                             Registrar(nombre, b, pos, esperado, span[pos]);
-                            if (errores >= LimiteContadorMalo) goto fin;
+                            if (errores >= LimiteErrores) goto fin;
                             i = pos + 1;
                         }
                     }
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
                 pasos++;
             }
         }
-        // Reached by timeout or by hitting LimiteContadorMalo. Cancellation leaves through the
+        // Reached by timeout or by hitting LimiteErrores. Cancellation leaves through the
         // exception thrown by ThrowIfCancellationRequested instead, so no report is built in that
         // case.
         fin:
@@ -217,7 +217,7 @@ public partial class MainWindow : Window
         sb.AppendLine($"  Memoria probada          : {probados / MiB} MB ({porcProbado} del total)");
         sb.AppendLine($"  Pasos completados        : {pasos} (una pasada completa son {numPasos})");
         sb.AppendLine($"  Duración                 : {sw.Elapsed.TotalSeconds:0} s");
-        sb.AppendLine($"  Errores detectados       : {errores}" + (errores >= LimiteContadorMalo ? " (se detuvo al llegar al límite)" : ""));
+        sb.AppendLine($"  Errores detectados       : {errores}" + (errores >= LimiteErrores ? " (se detuvo al llegar al límite)" : ""));
         sb.AppendLine();
         if (total > 0)
         {
@@ -393,7 +393,7 @@ public partial class MainWindow : Window
             // El tiempo límite expiró: fin normal de la medición.
         }
         sw.Stop();
-        // The 0.001 s floor avoids division by zero. The same floor is used for the upload at 365.
+        // The 0.001 s floor avoids division by zero. MedirSubidaEnVivoAsync uses the same floor.
         double res = total * 8.0 / 1_000_000.0 / Math.Max(sw.Elapsed.TotalSeconds, 0.001);
         progreso.Report(res);
         return res;
@@ -508,9 +508,8 @@ public partial class MainWindow : Window
             Stroke = ColorAguja, StrokeThickness = 3, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round
         });
         var pivote = new Ellipse { Width = 14, Height = 14, Fill = ColorAguja };
-        // The 14 px pivot ends up centred at (160, 170). It has to stay on the needle origin
-        // CxVel, CyVel.
-        Canvas.SetLeft(pivote, 153); Canvas.SetTop(pivote, 163);
+        // The pivot is centred on the needle origin.
+        Canvas.SetLeft(pivote, CxVel - pivote.Width / 2); Canvas.SetTop(pivote, CyVel - pivote.Height / 2);
         c.Children.Add(pivote);
     }
 
@@ -571,9 +570,9 @@ public partial class MainWindow : Window
             {
                 string devId = mo["DeviceId"]?.ToString() ?? "";
                 health[devId] = (
-                    mo["MediaType"] != null ? Convert.ToInt32(mo["MediaType"]) : (int?)null,
-                    mo["BusType"] != null ? Convert.ToInt32(mo["BusType"]) : (int?)null,
-                    mo["HealthStatus"] != null ? Convert.ToInt32(mo["HealthStatus"]) : (int?)null);
+                    mo["MediaType"] != null ? Convert.ToInt32(mo["MediaType"]) : null,
+                    mo["BusType"] != null ? Convert.ToInt32(mo["BusType"]) : null,
+                    mo["HealthStatus"] != null ? Convert.ToInt32(mo["HealthStatus"]) : null);
             }
         }
         catch { }

@@ -90,9 +90,9 @@ namespace MonitorPC
                     // This return still runs the finally, which restores the buttons.
                     return;
                 }
-                var (informe, chkfOfrecido) = ArmarInformeScan(disco, res);
+                var (informe, chkrOfrecido) = ArmarInformeScan(disco, res);
                 TxtScan.Text = informe;
-                _chkRPermitido = chkfOfrecido;
+                _chkRPermitido = chkrOfrecido;
                 // The bar is filled only for a complete run. A stopped run keeps its partial
                 // value.
                 if (!res.Interrumpido && !res.LimiteAlcanzado)
@@ -212,7 +212,7 @@ namespace MonitorPC
             {
                 // Any tail smaller than 1 MB is never read.
                 long nBloques = tamano / (1024 * 1024);
-                const int ROJO_NVMe = 3, AMARILLO_NVMe = 2, VERDE = 1;
+                const int ROJO = 3, AMARILLO = 2, VERDE = 1;
                 // At most 600 map cells. Since tamano is at least 1 MB, nBloques and celdas are at
                 // least 1, so the later divisions by celdas and nBloques never divide by zero.
                 int celdas = (int)Math.Min(600, nBloques);
@@ -249,8 +249,8 @@ namespace MonitorPC
                         // A very slow read also counts as slow, so lentos includes muyLentos.
                         if (dt >= MuyLentoMs) { muyLentos++; lentos++; }
                         else if (dt >= LentoMs) lentos++;
-                        if (dt >= MuyLentoMs) estado[celda] = ROJO_NVMe;
-                        else if (dt >= LentoMs && estado[celda] < AMARILLO_NVMe) estado[celda] = AMARILLO_NVMe;
+                        if (dt >= MuyLentoMs) estado[celda] = ROJO;
+                        else if (dt >= LentoMs && estado[celda] < AMARILLO) estado[celda] = AMARILLO;
                         else if (estado[celda] == 0) estado[celda] = VERDE;
                         // Only real changes are queued, which keeps each batch sent to the UI
                         // small.
@@ -259,10 +259,10 @@ namespace MonitorPC
                     else
                     {
                         errores++;
-                        estado[celda] = ROJO_NVMe;
+                        estado[celda] = ROJO;
                         // Errors are always queued, even when the cell is already red. A repeated
                         // entry only repaints the same color.
-                        cambios.Add((celda, ROJO_NVMe));
+                        cambios.Add((celda, ROJO));
                         if (detalle.Count < 12)
                             detalle.Add($"  Error de lectura cerca de {(ib * 0x100000) / 1.073741824e9:0.0} GB " +
                                         $"(código {err})");
@@ -300,16 +300,16 @@ namespace MonitorPC
                         // only 2 of the usual 16 are read.
                         long inicio = c * nBloques / celdas;
                         long fin = (c + 1) * nBloques / celdas;
-                        long n = Math.Min(16, fin - inicio);
+                        long n = Math.Min(ChunksRapidoPorCelda, fin - inicio);
                         for (long j = 0; j < n; j++)
                         {
-                            // Reading stops once errors reach LimiteContadorMalo. The check after
+                            // Reading stops once errors reach LimiteErrores. The check after
                             // the inner loop also ends the outer loop.
-                            if (ct.IsCancellationRequested || errores >= LimiteContadorMalo) break;
+                            if (ct.IsCancellationRequested || errores >= LimiteErrores) break;
                             Leer(inicio + j, c);
                         }
                         celdasHechas = c + 1;
-                        if (errores >= LimiteContadorMalo) break;
+                        if (errores >= LimiteErrores) break;
                         Informe(celdasHechas * 100.0 / celdas, false);
                     }
                 }
@@ -323,13 +323,13 @@ namespace MonitorPC
                         int celda = (int)(bloque * celdas / nBloques);
                         Leer(bloque, celda);
                         celdasHechas = celda + 1;
-                        if (errores >= LimiteContadorMalo) break;
+                        if (errores >= LimiteErrores) break;
                         Informe(bytes * 100.0 / tamano, false);
                     }
                 }
                 sw.Stop();
                 r.Interrumpido = ct.IsCancellationRequested;
-                r.LimiteAlcanzado = errores >= LimiteContadorMalo;
+                r.LimiteAlcanzado = errores >= LimiteErrores;
                 r.Segundos = sw.Elapsed.TotalSeconds; r.BytesLeidos = bytes;
                 r.Lentos = lentos; r.MuyLentos = muyLentos; r.Errores = errores;
                 r.MsMax = maxMs;
@@ -355,20 +355,20 @@ namespace MonitorPC
         }
 
         // Informe final legible.
-        private static (string informe, bool chkfOfrecido) ArmarInformeScan(DiscoScan d, ResultadoScan r)
+        private static (string informe, bool chkrOfrecido) ArmarInformeScan(DiscoScan d, ResultadoScan r)
         {
             var t = new StringBuilder();
             t.AppendLine("=== RESULTADO DEL TEST DE SUPERFICIE ===");
             t.AppendLine();
             t.AppendLine($"  Disco                  : {d.Modelo} ({Gigas(d.Tamano)}, {d.TipoTexto})");
             t.AppendLine($"  Modo                   : {(r.Rapido ? $"Rápido (muestra de {ChunksRapidoPorCelda} MB por zona)" : "Completo (todo el disco)")}");
-            var estadoTest = r.LimiteAlcanzado ? $"Detenida al llegar a {LimiteErroresScan} errores"
+            var estadoTest = r.LimiteAlcanzado ? $"Detenida al llegar a {LimiteErrores} errores"
                             : r.Interrumpido ? "Interrumpida (resultado parcial)" : "Completa";
             t.AppendLine($"  Estado de la prueba    : {estadoTest}");
             t.AppendLine($"  Datos leídos           : {r.BytesLeidos / 1.073741824e9:0.00} GB");
             t.AppendLine($"  Duración               : {Hms(r.Segundos)}");
             t.AppendLine($"  Velocidad de lectura   : mín {r.VelMin:0} / prom {r.VelProm:0} / máx {r.VelMax:0} MB/s");
-            t.AppendLine($"  Lecturas lentas        : {r.Lentos} (de {LentoMs:0} a {999:0} ms por bloque de 1 MB)");
+            t.AppendLine($"  Lecturas lentas        : {r.Lentos} (de {LentoMs:0} a {MuyLentoMs - 1} ms por bloque de 1 MB)");
             t.AppendLine($"  Lecturas muy lentas    : {r.MuyLentos} ({MuyLentoMs / 1000.0:0} s o más)");
             t.AppendLine($"  Errores de lectura     : {r.Errores}");
             t.AppendLine($"  Lectura más lenta      : {r.MsMax:0} ms");
@@ -394,10 +394,10 @@ namespace MonitorPC
             if (!algunoSmart)
                 t.AppendLine("  No disponible para este disco (es normal en discos NVMe, USB o con RAID).");
             // Any critical counter above zero after the test counts as physical damage. In that
-            // case no repair is offered, because chkfOfrecido stays false.
+            // case no repair is offered, because chkrOfrecido stays false.
             var dañoFisico = d.Salud is 1 or 2 || r.PrediceFallo == true
                 || (r.SmartDespues != null && r.SmartDespues.Values.Any(v => v > 0)) || empeora;
-            var chkfOfrecido = false;
+            var chkrOfrecido = false;
             string op;
             if (dañoFisico)
                 op = "Windows o SMART informan señales de daño físico (por ejemplo, estado de salud, " +
@@ -414,7 +414,7 @@ namespace MonitorPC
                          "pendientes, conviene reemplazar el disco.";
                     // Repair is offered only for read errors on a disk marked as HDD with no
                     // damage signs.
-                    chkfOfrecido = true;
+                    chkrOfrecido = true;
                 }
                 else if (d.EsSsd)
                     op = "Se encontraron errores de lectura en un SSD. chkdsk /r no ayuda en un SSD. Haz una copia de " +
@@ -445,7 +445,7 @@ namespace MonitorPC
             t.AppendLine(d.Volumenes.Count > 0
                 ? "- Volúmenes de este disco: " + string.Join(", ", d.Volumenes) + "."
                 : "- No se encontraron letras de unidad en este disco: chkdsk no está disponible.");
-            return (t.ToString(), chkfOfrecido);
+            return (t.ToString(), chkrOfrecido);
         }
 
         // --- chkdsk del volumen del disco (la escritura real es opción tuya) ---

@@ -79,10 +79,11 @@ namespace MonitorPC
         // Bytes pedidos en cada descarga de la prueba de bajada
         private const long BloqueDescarga = 25_000_000;
 
-        // Escaneo: tiempos por bloque de 1 MB (lento, muy lento) y tope de errores
+        // Escaneo: tiempos por bloque de 1 MB (lento, muy lento)
         private const int LentoMs = 200, MuyLentoMs = 1000;
-        private const int LimiteErroresScan = 100;
-        // Contadores SMART críticos desde este valor: disco MALO; también corta escaneo y prueba de RAM
+        // Tope de errores: corta el escaneo y la prueba de RAM
+        private const int LimiteErrores = 100;
+        // Contadores SMART críticos desde este valor: disco MALO
         private const int LimiteContadorMalo = 100;
         private const int ChunksRapidoPorCelda = 16;
         private const double DuracionRamSeg = 60;
@@ -840,7 +841,7 @@ namespace MonitorPC
             bool ok = SetFilePointerEx(disco.Handle, posicion, out long _, 0u)
                       && ReadFile(disco.Handle, disco.Buffer, 1048576u, out uint _, IntPtr.Zero);
             long fin = Stopwatch.GetTimestamp();
-            ms = (double)(fin - inicio) * MuyLentoMs / Stopwatch.Frequency;
+            ms = (fin - inicio) * 1000.0 / Stopwatch.Frequency;
             // The last error is read right after the calls, before any other call can overwrite
             // it.
             if (!ok) err = Marshal.GetLastWin32Error();
@@ -911,7 +912,7 @@ namespace MonitorPC
             {
                 sb.AppendLine($"Leído: {est.Bytes / 1073741824.0:0.00} GB de {disco.Tamano / 1073741824.0:0.00} GB");
                 // Remaining time uses the time spent inside reads only, not the elapsed wall time.
-                double bytesPorSegundo = est.SumMs > 0 ? est.Bytes / (est.SumMs / MuyLentoMs) : 0;
+                double bytesPorSegundo = est.SumMs > 0 ? est.Bytes / (est.SumMs / 1000.0) : 0;
                 if (bytesPorSegundo > 0)
                     sb.AppendLine($"Tiempo restante aprox.: {Hms((disco.Tamano - est.Bytes) / bytesPorSegundo)}");
             }

@@ -169,7 +169,7 @@ namespace MonitorPC
             string Texto,
             double Porcentaje,
             int TotalCeldas = 0,
-            List<(int fila, int col)>? Cambios = null);
+            List<(int celda, int estado)>? Cambios = null);
 
         private sealed class ResultadoScan
         {

@@ -331,7 +331,7 @@ namespace MonitorPC
             {
                 if (d.Smart == null) continue;
                 if (d.Temp == null && d.Smart.Attrs.TryGetValue(194, out var at194))
-                    d.Temp = (double)(at194.Crudo & 0xFF);
+                    d.Temp = at194.Crudo & 0xFF;
                 // The normalised value is taken as a percentage only when it is 100 or less.
                 if (d.Vida == null && d.Smart.Attrs.TryGetValue(231, out var at231) && at231.Valor <= 100)
                     d.Vida = at231.Valor;
